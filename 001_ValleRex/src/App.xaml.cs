@@ -37,12 +37,12 @@ namespace ValleRex {
 				message = String.Format("Unhandled exception in {0} v{1}", assemblyName.Name, assemblyName.Version);
 			}
 			catch (Exception ex) {
-				Logger.Error("Exception in LogUnhandledException", ex, logToGui: true);
+				Logger.Error("Exception in LogUnhandledException", ex, ws: true);
 			}
 			finally {
 				// Runs even if reading the assembly name fails, so the original exception is
 				// always logged; only the fallback message keeps the source name.
-				Logger.Error(message, exception, logToGui: true);
+				Logger.Error(message, exception, ws: true);
 			}
 		}
 
