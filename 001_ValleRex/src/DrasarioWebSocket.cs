@@ -685,6 +685,9 @@ namespace ValleRex {
 									}
 									uiwnd = typeof(UIFightWindow);
 									break;
+								case "groupwindow":
+									uiwnd = typeof(UIGroupWindow);
+									break;
 							}
 							if (uiwnd != null) {
 								// The UI classes are named by type, so the generic UIWindowBase
