@@ -29,6 +29,8 @@ namespace ValleRex
                 var pathDacDocuments = new DirectoryInfo(Path.Combine(new DirectoryInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Electronic Arts", "Dark Age of Camelot")).FullName, "drasario"));
                 if (!pathDacDocuments.Exists)
                     Directory.CreateDirectory(pathDacDocuments.FullName);
+                // Exists is cached from its first read, so it is read afresh after the creation.
+                pathDacDocuments.Refresh();
                 if (pathDacDocuments.Exists)
                     return pathDacDocuments.FullName;
             }
