@@ -47,6 +47,11 @@ namespace ValleRex
                         };
                         wc.DownloadFileCompleted += ( object sender, System.ComponentModel.AsyncCompletedEventArgs args ) =>
                         {
+                            if( args.Error != null || args.Cancelled )
+                            {
+                                result = false;
+                                Logger.Error( string.Format( "CustomUI Download Failed [{0}]", url ), args.Error, true );
+                            }
                             lock( args.UserState )
                             {
                                 // releases blocked thread
@@ -95,12 +100,14 @@ namespace ValleRex
                         }
                         catch( Exception ex )
                         {
+                            result = false;
                             Logger.Error( string.Format( "CustomUI Download File Error [{0}]", archivePath ), ex, true );
                         }
                     }
                 }
                 catch( Exception ex )
                 {
+                    result = false;
                     Logger.Error( "CustomUI Download Error", ex, true );
                 }
             });

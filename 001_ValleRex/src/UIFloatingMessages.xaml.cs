@@ -233,14 +233,14 @@ namespace ValleRex
                     case FloatingMessageType.DamageDone:
                     case FloatingMessageType.HealingDone:
                     case FloatingMessageType.SpellCasted:
-                        // A push is allowed while Count <= StackMaxSize, so up to 6 messages wait;
+                        // A push is allowed while Count < StackMaxSize, so up to 5 messages wait;
                         // later ones are dropped and never shown.
                         if (_overlaysOut.Count == 0)
                         {
                             DirectionOut.Children.Add(txt);
                             _overlaysOut.Add(new Overlay { Control = txt, Time = DateTime.UtcNow });
                         }
-                        else if (_overlaysOutStack.Count <= StackMaxSize)
+                        else if (_overlaysOutStack.Count < StackMaxSize)
                             _overlaysOutStack.Add(new Overlay { Control = txt, Time = DateTime.UtcNow });
                         break;
 
@@ -251,7 +251,7 @@ namespace ValleRex
                             DirectionIn.Children.Add(txt);
                             _overlaysIn.Add(new Overlay { Control = txt, Time = DateTime.UtcNow });
                         }
-                        else if (_overlaysInStack.Count <= StackMaxSize)
+                        else if (_overlaysInStack.Count < StackMaxSize)
                             _overlaysInStack.Add(new Overlay { Control = txt, Time = DateTime.UtcNow });
                         break;
 
@@ -261,7 +261,7 @@ namespace ValleRex
                             DirectionAll.Children.Add(txt);
                             _overlaysAll.Add(new Overlay { Control = txt, Time = DateTime.UtcNow });
                         }
-                        else if (_overlaysAllStack.Count <= StackMaxSize)
+                        else if (_overlaysAllStack.Count < StackMaxSize)
                             _overlaysAllStack.Add(new Overlay { Control = txt, Time = DateTime.UtcNow });
                         break;
                 }

@@ -354,6 +354,11 @@ namespace ValleRex
                         };
                         client.DownloadFileCompleted += (object sender, AsyncCompletedEventArgs args) =>
                         {
+                            if (args.Error != null || args.Cancelled)
+                            {
+                                result = false;
+                                Logger.Error("LauncherUI Download Failed [" + url + "]", args.Error, true);
+                            }
                             lock(args.UserState)
                             {
                                 System.Threading.Monitor.Pulse(args.UserState);
@@ -389,6 +394,7 @@ namespace ValleRex
                             }
                             catch (Exception error) 
                             {
+                                result = false;
                                 Logger.Error(string.Format("LauncherUI Download File Error [{0}]", filepath), error, true);
                             }
                         }
@@ -396,6 +402,7 @@ namespace ValleRex
                 }
                 catch (Exception error)
                 {
+                    result = false;
                     Logger.Error("LauncherUI Download Error", error, true);
                 }
             }).Wait();
@@ -646,7 +653,7 @@ namespace ValleRex
                     break;
 
                 case HorizontalAlignment.Right:
-                    newLeft = (int)(calcLeft - (MainWindow.GameRect.Right + wdth));
+                    newLeft = (int)(MainWindow.GameRect.Right - Width - calcLeft);
                     break;
 
                 default:
@@ -661,7 +668,7 @@ namespace ValleRex
                     break;
 
                 case VerticalAlignment.Bottom:
-                    newTop = (int)(calcTop - (MainWindow.GameRect.Bottom + hght));
+                    newTop = (int)(MainWindow.GameRect.Bottom - Height - calcTop);
                     break;
 
                 default:

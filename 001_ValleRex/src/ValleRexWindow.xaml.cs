@@ -179,7 +179,7 @@ namespace ValleRex
                 // When the Wine registry key is present, the splash path is switched and the sound
                 // stays off.
                 if (IsRunningOnLinux())
-                    path_splash = Path.Combine(Program.BasePath, "/Resources/splash.png");
+                    path_splash = Path.Combine(Program.BasePath, "Resources", "splash.png");
 
                 if (File.Exists(path_splash))
                 {
@@ -935,8 +935,8 @@ namespace ValleRex
                         LabelAction.Visibility = Visibility.Hidden;
                         GridControls.Visibility = Visibility.Visible;
 
-                        // Both branches show Play once the EULA is accepted. The path only decides
-                        // between the blinking "Click here" hint and the path label.
+                        // Play shows once the EULA is accepted and a game folder is chosen. Without
+                        // one, the blinking "Click here" hint shows instead of Play and the path label.
                         if (GameDll.IsPathValid)
                         {
                             if (Properties.Settings.Default.EULA)
@@ -948,8 +948,7 @@ namespace ValleRex
                         }
                         else
                         {
-                            if (Properties.Settings.Default.EULA)
-                                GridPlay.Visibility = Visibility.Visible;
+                            GridPlay.Visibility = Visibility.Hidden;
 
                             CachedAnimations["AnimateClickPath"].Begin();
                             GridClickPath.Visibility = Visibility.Visible;
@@ -2042,8 +2041,8 @@ namespace ValleRex
         public bool ShowPing = false, PingRunning = false;
         public double CurrentPing = 0;
         /// <summary>
-        /// Sums the round trips of successful replies and divides by echoNum. For example, 8
-        /// replies of 40 ms give 320 / 8 = 40.0. It stops early once the mouse leaves the label.
+        /// Averages the round trips of the successful replies, for example 320 ms over 8 replies
+        /// gives 40.0; with none it is 0. It stops early once the mouse leaves the label.
         /// </summary>
         public void PingTimeAverage(int echoNum)
         {
@@ -2051,6 +2050,7 @@ namespace ValleRex
             PingRunning = true;
 
             var rtt = (long)0;
+            var replies = 0;
             const int timeout = 5; //ms
             var ping = new Ping();
             for (var i = 0; i < echoNum; i++ )
@@ -2058,12 +2058,13 @@ namespace ValleRex
                 if(!ShowPing) break;
                 var pingResponse = ping.Send(IsPTR ? "ptr.gameshard.example" : "game.gameshard.example", timeout);
                 if (pingResponse.Status == IPStatus.Success)
+                {
                     rtt += pingResponse.RoundtripTime;
+                    replies++;
+                }
             }
 
-            // The division always uses echoNum, including the replies that failed and any loop
-            // iterations skipped after the mouse left.
-            CurrentPing = (double)rtt / (double)echoNum;
+            CurrentPing = replies == 0 ? 0 : (double)rtt / (double)replies;
 
             this.Dispatcher.Invoke(new Action(() =>
             {

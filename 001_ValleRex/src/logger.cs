@@ -21,7 +21,7 @@ namespace ValleRex
 				};
 				// Removing the Default listener leaves output to the two listeners added below.
 				Logger.Source.Listeners.Remove("Default");
-				TextWriterTraceListener listener = new TextWriterTraceListener("ValleRex.log")
+				TextWriterTraceListener listener = new TextWriterTraceListener(System.IO.Path.Combine(Program.BasePath, "ValleRex.log"))
 				{
 					Filter = new EventTypeFilter(SourceLevels.Verbose),
 					Name = "log_file"

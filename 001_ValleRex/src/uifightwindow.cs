@@ -619,7 +619,7 @@ namespace ValleRex
                 case 45: return "Champion";
                 case 47: return "Druid";
                 case 40: return "Eldritch";
-                case 41: return "Enchanger";
+                case 41: return "Enchanter";
                 case 44: return "Hero";
                 case 42: return "Mentalist";
                 case 49: return "Nightshade";
