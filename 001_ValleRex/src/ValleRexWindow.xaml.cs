@@ -936,7 +936,8 @@ namespace ValleRex
                         GridControls.Visibility = Visibility.Visible;
 
                         // Play shows once the EULA is accepted and a game folder is chosen. Without
-                        // one, the blinking "Click here" hint shows instead of Play and the path label.
+                        // a folder, Play is hidden and the blinking "Click here" hint replaces the
+                        // path label.
                         if (GameDll.IsPathValid)
                         {
                             if (Properties.Settings.Default.EULA)
