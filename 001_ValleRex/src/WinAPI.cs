@@ -130,15 +130,16 @@ namespace ValleRex
             {
                 try
                 {
-                    string name = process.ProcessName.ToLowerInvariant();
-                    if (!all && DrasarioWebSocket.WHITE_LIST_PROC.Exists(p => p.ToLowerInvariant() == name))
+                    string name = process.ProcessName;
+                    Predicate<string> isName = p => string.Equals(p, name, StringComparison.OrdinalIgnoreCase);
+                    if (!all && DrasarioWebSocket.WHITE_LIST_PROC.Exists(isName))
                         continue;
 
-                    bool withModules = all || DrasarioWebSocket.PROC_MODULE_CHECK.Exists(p => p.ToLowerInvariant() == name);
-                    if (!withModules && !DrasarioWebSocket.BLACK_LIST_PROC.Exists(p => p.ToLowerInvariant() == name))
+                    bool withModules = all || DrasarioWebSocket.PROC_MODULE_CHECK.Exists(isName);
+                    if (!withModules && !DrasarioWebSocket.BLACK_LIST_PROC.Exists(isName))
                     {
-                        string title = process.MainWindowTitle.ToLowerInvariant();
-                        if (!DrasarioWebSocket.BLACK_LIST_WORD.Exists(w => w != "" && (name.Contains(w.ToLowerInvariant()) || title.Contains(w.ToLowerInvariant()))))
+                        string title = process.MainWindowTitle;
+                        if (!DrasarioWebSocket.BLACK_LIST_WORD.Exists(w => w != "" && (name.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0 || title.IndexOf(w, StringComparison.OrdinalIgnoreCase) >= 0)))
                             continue;
                     }
 
@@ -152,7 +153,7 @@ namespace ValleRex
                         }
                         catch (Exception ex) { Logger.Debug($"Modules of [{name}] not readable: {ex.Message}"); }
                     }
-                    result.Add(new KeyValuePair<Proc, List<Module>>(new Proc { Id = process.Id, Name = process.ProcessName }, modules));
+                    result.Add(new KeyValuePair<Proc, List<Module>>(new Proc { Id = process.Id, Name = name }, modules));
                 }
                 catch (Exception ex) { Logger.Debug($"Process [{process.Id}] not readable: {ex.Message}"); }
                 finally { process.Dispose(); }
