@@ -149,6 +149,12 @@ namespace ValleRex
                 Logger.Error("UIWindowStyle Error", error, true);
             }
 
+            WindowStyle = WindowStyle.None;
+            AllowsTransparency = true;
+            Background = Brushes.Transparent;
+            Topmost = true;
+            ShowInTaskbar = false;
+
             MouseDown += UIWindowBase_MouseDown;
             MouseUp += UIWindowBase_MouseUp;
             Loaded += UIWindowBase_Loaded;
