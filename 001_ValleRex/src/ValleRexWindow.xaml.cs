@@ -1162,8 +1162,8 @@ namespace ValleRex
                     ImageSoundHover.Source = CachedResources[$"sound_{(Properties.Settings.Default.Sound == true ? "on" : "off")}_hover"];
 
                 // Pause keeps the position, so turning sound back on resumes the track instead of
-                // restarting it.
-                if (Properties.Settings.Default.Sound) MP.Play(); else MP.Pause();
+                // restarting it. After a muted start the music was never opened: PlaySound opens it.
+                if (Properties.Settings.Default.Sound) { if (MP.Source == null) PlaySound(); else MP.Play(); } else MP.Pause();
             }
             catch (Exception err) { Logger.Error($"Change Sound Error", err); }
         }
@@ -1840,13 +1840,14 @@ namespace ValleRex
                         if(KeyStroke.ContainsKey(index))
                             KeyStroke.Remove(index);
                     
-                    // The index grows with each key so that entries keep their press order. It is
-                    // reset to 0 only when a sequence matches.
+                    // The index grows with each key, and the checks read the strokes ordered by it:
+                    // the dictionary reuses the slots of removed entries, so its own order is not the
+                    // press order. It is reset to 0 only when a sequence matches.
                     KeyStroke.Add(KeyStrokeIndex++, new Tuple<Key, DateTime>(e.Key, DateTime.UtcNow));
 
                     if (KeyStroke.Count >= KeyStrokeDebug.Count)
                     {
-                        var strokes = KeyStroke.Keys.ToList();
+                        var strokes = KeyStroke.Keys.OrderBy(k => k).ToList();
                         var eof = false;
 
                         // Looks for the whole sequence in consecutive strokes starting at each
@@ -1884,7 +1885,7 @@ namespace ValleRex
 
                     if (KeyStroke.Count >= KeyStrokePTR.Count)
                     {
-                        var strokes = KeyStroke.Keys.ToList();
+                        var strokes = KeyStroke.Keys.OrderBy(k => k).ToList();
                         var eof = false;
 
                         for (int i = 0; i < strokes.Count; i++)
