@@ -27,12 +27,14 @@ namespace ValleRex.Tests
             Folders.Write(folder, "ValleRex.exe", "old launcher");
             Folders.Write(folder, "ValleRex.exe.upd", "new launcher");
             Folders.Write(folder, "music.mp3.upd", "new music");
+            Folders.Write(folder, Path.Combine("Resources", "splash.png.upd"), "new splash");
             Folders.Write(folder, "ValleRexUpdater.exe.upd", "new updater");
 
             RunUpdater(folder);
 
             Assert.Equal("new launcher", File.ReadAllText(Path.Combine(folder, "ValleRex.exe")));
             Assert.Equal("new music", File.ReadAllText(Path.Combine(folder, "music.mp3")));
+            Assert.Equal("new splash", File.ReadAllText(Path.Combine(folder, "Resources", "splash.png")));
             Assert.False(File.Exists(Path.Combine(folder, "ValleRex.exe.upd")));
             Assert.Equal("new updater", File.ReadAllText(Path.Combine(folder, "ValleRexUpdater.exe.upd")));
         }

@@ -51,7 +51,7 @@ namespace ValleRexUpdater
 
             try
             {
-                var files = Directory.GetFiles(BasePath, "*.upd");
+                var files = Directory.GetFiles(BasePath, "*.upd", SearchOption.AllDirectories);
 
                 foreach (var tempFile in files)
                 {
