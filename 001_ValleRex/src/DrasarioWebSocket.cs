@@ -311,6 +311,7 @@ namespace ValleRex {
 				// case consume only their 3 header bytes.
 				while (i < e.Data.Length - 3) {
 					// size
+					int start = i;
 					int size = (e.Data[i] << 8) + e.Data[i+1];
 					i += 2;
 
@@ -352,10 +353,10 @@ namespace ValleRex {
 							break;
 						case 112: // Update Group Window
 							List<GroupWindow> window = new List<GroupWindow>();
-							// Entries are read until the absolute cursor reaches the header size
-							// minus 4. Every entry must be consumed in full, including effects and
-							// the same-region tail, or later fields shift.
-							while (i < size - 4) {
+							// Entries are read until the cursor reaches the record's start plus its
+							// size minus 4. Every entry must be consumed in full, including effects
+							// and the same-region tail, or later fields shift.
+							while (i < start + size - 4) {
 								// The index is sent offset by 32, so byte 33 gives index 1. A byte
 								// below 32 wraps when cast, so 31 becomes 255.
 								byte index = (byte)(e.Data[i] - 32);
@@ -452,6 +453,7 @@ namespace ValleRex {
 									var tLen = (ushort)((e.Data[i] << 8) + e.Data[i + 1]);
 									i += 2;
 									var tText = DefaultEncoding.GetString(e.Data, i, tLen);
+									i += tLen;
 									DataReceived_FloatingText?.Invoke(tType, tText);
 									if (Program.IsDebug) {
 										Logger.Debug($"FloatingText {tType} {tText}");
@@ -828,7 +830,7 @@ namespace ValleRex {
 							// become U+FFFD.
 							byte[] bytes = System.Text.Encoding.Default.GetBytes(d.Key.ToString().Replace("=", "").Replace(";", ""));
 							string utf8 = System.Text.Encoding.UTF8.GetString(bytes);
-							modmsg += utf8 + "=";
+							modmsg += (modmsg.Length > 0 ? ";" : "") + utf8 + "=";
 							foreach (string m in d.Value) {
 								bytes = System.Text.Encoding.Default.GetBytes(m.Replace("=", "").Replace(";", ""));
 								utf8 = System.Text.Encoding.UTF8.GetString(bytes);
