@@ -83,7 +83,7 @@ namespace ValleRex
         /// Recent key presses keyed by an ever-increasing index, each with its press time. Entries
         /// older than 10 s are dropped on the next key press.
         /// </summary>
-        private static readonly Dictionary<int, Tuple<Key, DateTime>> KeyStroke = new Dictionary<int, Tuple<Key, DateTime>>();
+        private static readonly SortedDictionary<int, Tuple<Key, DateTime>> KeyStroke = new SortedDictionary<int, Tuple<Key, DateTime>>();
         private static int KeyStrokeIndex = 0;
         /// <summary>
         /// Eight keys: two each of up, down, left, right. When pressed in a row within the 10 s
@@ -1840,14 +1840,14 @@ namespace ValleRex
                         if(KeyStroke.ContainsKey(index))
                             KeyStroke.Remove(index);
                     
-                    // The index grows with each key, and the checks read the strokes ordered by it:
-                    // the dictionary reuses the slots of removed entries, so its own order is not the
-                    // press order. It is reset to 0 only when a sequence matches.
+                    // The index grows with each key, and the sorted dictionary keeps the strokes
+                    // ordered by it, so they stay in press order. It is reset to 0 only when a
+                    // sequence matches.
                     KeyStroke.Add(KeyStrokeIndex++, new Tuple<Key, DateTime>(e.Key, DateTime.UtcNow));
 
                     if (KeyStroke.Count >= KeyStrokeDebug.Count)
                     {
-                        var strokes = KeyStroke.Keys.OrderBy(k => k).ToList();
+                        var strokes = KeyStroke.Keys.ToList();
                         var eof = false;
 
                         // Looks for the whole sequence in consecutive strokes starting at each
@@ -1885,7 +1885,7 @@ namespace ValleRex
 
                     if (KeyStroke.Count >= KeyStrokePTR.Count)
                     {
-                        var strokes = KeyStroke.Keys.OrderBy(k => k).ToList();
+                        var strokes = KeyStroke.Keys.ToList();
                         var eof = false;
 
                         for (int i = 0; i < strokes.Count; i++)
