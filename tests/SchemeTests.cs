@@ -19,12 +19,12 @@ namespace ValleRex.Tests
             string game = Path.Combine(Folders.Create(), "game.dll");
             Settings.Default.Path = game;
 
-            Assert.True(Scheme.Parse(Link("{\"ip\":\"127.0.0.1\",\"p\":10300,\"a\":\"Arthur\",\"t\":\"token-1\"}")));
+            Assert.True(Scheme.Parse(Link("{\"ip\":\"127.0.0.1\",\"p\":10300,\"a\":\"Artús\",\"t\":\"token-1\"}")));
 
             Assert.True(GameDll.Arguments.Ready);
             Assert.Equal("127.0.0.1", GameDll.Arguments.Host);
             Assert.Equal(10300, GameDll.Arguments.Port);
-            Assert.Equal("Arthur", GameDll.Arguments.Account);
+            Assert.Equal("Artús", GameDll.Arguments.Account);
             Assert.Equal("token-1", GameDll.Arguments.Pass);
             Assert.Equal(game, GameDll.Arguments.Path.FullName);
         }

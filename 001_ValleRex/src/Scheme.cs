@@ -39,7 +39,7 @@ namespace ValleRex
                     }
                     else
                     {
-                        using( MemoryStream ms = new MemoryStream( Encoding.Default.GetBytes( json ) ) )
+                        using( MemoryStream ms = new MemoryStream( Encoding.UTF8.GetBytes( json ) ) )
                         {
                             DataContractJsonSerializer dcjs = new DataContractJsonSerializer( typeof( Base64Info ) );
                             var args = dcjs.ReadObject( ms ) as Base64Info;
