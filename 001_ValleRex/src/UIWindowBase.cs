@@ -473,7 +473,7 @@ namespace ValleRex
                     break;
 
                 case HorizontalAlignment.Right:
-                    calcLeft = MainWindow.GameRect.Right - (Width + Margins.Left);
+                    calcLeft = MainWindow.GameRect.Right - (wdth + Margins.Left);
                     break;
 
                 default:
@@ -488,7 +488,7 @@ namespace ValleRex
                     break;
 
                 case VerticalAlignment.Bottom:
-                    calcTop = MainWindow.GameRect.Bottom - (Height + Margins.Top);
+                    calcTop = MainWindow.GameRect.Bottom - (hght + Margins.Top);
                     break;
 
                 default:
@@ -659,7 +659,7 @@ namespace ValleRex
                     break;
 
                 case HorizontalAlignment.Right:
-                    newLeft = (int)(MainWindow.GameRect.Right - Width - calcLeft);
+                    newLeft = (int)(MainWindow.GameRect.Right - wdth - calcLeft);
                     break;
 
                 default:
@@ -674,7 +674,7 @@ namespace ValleRex
                     break;
 
                 case VerticalAlignment.Bottom:
-                    newTop = (int)(MainWindow.GameRect.Bottom - Height - calcTop);
+                    newTop = (int)(MainWindow.GameRect.Bottom - hght - calcTop);
                     break;
 
                 default:
