@@ -38,6 +38,11 @@ namespace ValleRex
         /// whichever source the last ShowMessage, ShowQueue or ShowEULA call stored here.
         /// </summary>
         private static TaskCompletionSource<bool> MessageBoxCompletionSource;
+        /// <summary>
+        /// One box shows at a time: ShowMessage and ShowEULA hold this until their box is
+        /// answered, and ShowQueue until its box shows, so no box replaces one still waiting.
+        /// </summary>
+        private static readonly System.Threading.SemaphoreSlim MessageBoxLock = new System.Threading.SemaphoreSlim(1, 1);
         private static Discord.Discord _discord;
         private static ActivityManager _activityManager;
 
@@ -1527,7 +1532,8 @@ namespace ValleRex
         /// </summary>
         public async Task<bool> ShowMessage(string header, string message, bool ok_only = false)
         {
-            MessageBoxCompletionSource = new TaskCompletionSource<bool>();
+            await MessageBoxLock.WaitAsync();
+            var source = MessageBoxCompletionSource = new TaskCompletionSource<bool>();
 
             this.Dispatcher.Invoke(() =>
             {
@@ -1542,7 +1548,7 @@ namespace ValleRex
                 return true;
             });
 
-            return await MessageBoxCompletionSource.Task;
+            try { return await source.Task; } finally { MessageBoxLock.Release(); }
         }
 
         /// <summary>
@@ -1551,7 +1557,8 @@ namespace ValleRex
         /// </summary>
         public async Task<bool> ShowQueue(string header, string message)
         {
-            MessageBoxCompletionSource = new TaskCompletionSource<bool>();
+            await MessageBoxLock.WaitAsync();
+            var source = MessageBoxCompletionSource = new TaskCompletionSource<bool>();
 
             this.Dispatcher.Invoke(() =>
             {
@@ -1566,7 +1573,8 @@ namespace ValleRex
                 return true;
             });
 
-            return await MessageBoxCompletionSource.Task;
+            MessageBoxLock.Release();
+            return await source.Task;
         }
 
         /// <summary>
@@ -1575,7 +1583,8 @@ namespace ValleRex
         /// </summary>
         public async Task<bool> ShowEULA()
         {
-            MessageBoxCompletionSource = new TaskCompletionSource<bool>();
+            await MessageBoxLock.WaitAsync();
+            var source = MessageBoxCompletionSource = new TaskCompletionSource<bool>();
 
             this.Dispatcher.Invoke(() =>
             {
@@ -1596,7 +1605,7 @@ namespace ValleRex
                 return true;
             });
 
-            return await MessageBoxCompletionSource.Task;
+            try { return await source.Task; } finally { MessageBoxLock.Release(); }
         }
 
         private void EULA_Click(object sender, RoutedEventArgs e)
