@@ -2062,8 +2062,8 @@ namespace ValleRex
 
             var rtt = (long)0;
             var replies = 0;
-            const int timeout = 5; //ms
-            var ping = new Ping();
+            const int timeout = 1000; //ms
+            using var ping = new Ping();
             for (var i = 0; i < echoNum; i++ )
             {
                 if(!ShowPing) break;
