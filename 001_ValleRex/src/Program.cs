@@ -124,8 +124,8 @@ namespace ValleRex
 
                 if( Environment.OSVersion.Version.Major == 6 && Environment.OSVersion.Version.Minor == 1 && Settings.Default.Win7TLS && !IsWindows7TlsFixed() )
                 {
-                    RegistryKey subkey = Registry.LocalMachine.CreateSubKey( TlsKey );
-                    subkey?.SetValue( "DisabledByDefault", 0 );
+                    using( RegistryKey subkey = Registry.LocalMachine.CreateSubKey( TlsKey ) )
+                        subkey?.SetValue( "DisabledByDefault", 0 );
 
                     Settings.Default.Win7TLS = false;
                     Settings.Default.Save();
@@ -140,7 +140,8 @@ namespace ValleRex
 
         static bool IsWindows7TlsFixed()
         {
-            return Registry.LocalMachine.OpenSubKey( TlsKey ) != null;
+            using( RegistryKey key = Registry.LocalMachine.OpenSubKey( TlsKey ) )
+                return key != null;
        }
 
         private static void RotateLogs()
