@@ -279,6 +279,7 @@ namespace ValleRex
                         var lines = File.ReadAllText(user).Split('\n');
                         var section = "";
                         var sb = "";
+                        var set = false;
                         foreach( var line in lines )
                         {
                             if( !string.IsNullOrEmpty( line ) )
@@ -286,15 +287,27 @@ namespace ValleRex
                                 var l = line.Trim();
                                 if( l.StartsWith( "[" ) )
                                 {
+                                    // An interface section without item1 gets it before the next section.
+                                    if( section == "[interface]" && !set )
+                                    {
+                                        sb += "item1=8\r\n";
+                                        set = true;
+                                    }
                                     section = l;
                                 }
                                 else if( section == "[interface]" && l.StartsWith( "item1=" ) )
                                 {
                                     l = "item1=8";
+                                    set = true;
                                 }
 
                                 sb += l + "\r\n";
                             }
+                        }
+
+                        if( !set )
+                        {
+                            sb += ( section == "[interface]" ? "" : "[interface]\r\n" ) + "item1=8\r\n";
                         }
 
                         File.WriteAllText( user, sb );
