@@ -165,9 +165,9 @@ namespace ValleRex
                     }
                 }
             }
-            catch( Exception ex0 )
+            catch( Exception ex )
             {
-                Console.WriteLine( "Rotate Logs Error:\n" + ex0.Message );
+                Console.WriteLine( "Rotate Logs Error:\n" + ex.Message );
             }
         }
 
@@ -194,9 +194,9 @@ namespace ValleRex
 
                 return true;
             }
-            catch( Exception ex1 )
+            catch( Exception ex )
             {
-                Logger.Error("Extract AutoUpdater Error", ex1, true);
+                Logger.Error("Extract AutoUpdater Error", ex, true);
             }
 
             return false;
@@ -244,9 +244,9 @@ namespace ValleRex
                     }
                 }
             }
-            catch( Exception ex2 )
+            catch( Exception ex )
             {
-                Logger.Error( "Updater Error", ex2, true );
+                Logger.Error( "Updater Error", ex, true );
             }
         }
 

@@ -21,18 +21,18 @@ namespace ValleRex
 				};
 				// Removing the Default listener leaves output to the two listeners added below.
 				Logger.Source.Listeners.Remove("Default");
-				TextWriterTraceListener listener = new TextWriterTraceListener(System.IO.Path.Combine(Program.BasePath, "ValleRex.log"))
+				TextWriterTraceListener fileListener = new TextWriterTraceListener(System.IO.Path.Combine(Program.BasePath, "ValleRex.log"))
 				{
 					Filter = new EventTypeFilter(SourceLevels.Verbose),
 					Name = "log_file"
 				};
-				ConsoleTraceListener listener2 = new ConsoleTraceListener(false)
+				ConsoleTraceListener consoleListener = new ConsoleTraceListener(false)
 				{
 					Filter = new EventTypeFilter(SourceLevels.All),
 					Name = "log_console"
 				};
-				Logger.Source.Listeners.Add(listener2);
-				Logger.Source.Listeners.Add(listener);
+				Logger.Source.Listeners.Add(consoleListener);
+				Logger.Source.Listeners.Add(fileListener);
 				// When this is set, TraceSource flushes its listeners after each event, so the
 				// file stays current even if Close never runs.
 				Trace.AutoFlush = true;
@@ -92,15 +92,15 @@ namespace ValleRex
 		/// </summary>
 		public static void Error(string message, Exception ex = null, bool ws = true)
 		{
-			string message2 = string.Format("{0}{1}", message, (ex == null) ? "" : string.Format("\n{0}\n{1}", ex.Message, ex.StackTrace));
+			string text = string.Format("{0}{1}", message, (ex == null) ? "" : string.Format("\n{0}\n{1}", ex.Message, ex.StackTrace));
 			TraceSource source = Logger.Source;
 			if (source != null)
 			{
-				source.TraceEvent(TraceEventType.Error, Logger.CurrentID++, message2);
+				source.TraceEvent(TraceEventType.Error, Logger.CurrentID++, text);
 			}
 			if (ws)
 			{
-				DrasarioWebSocket.Send("error", message2);
+				DrasarioWebSocket.Send("error", text);
 			}
 		}
 
