@@ -110,7 +110,7 @@ namespace ValleRex
                         }
                         if (!string.IsNullOrEmpty(txt.Text))
                         {
-                            AddToStack(txt, (FloatingMessageType)type);
+                            AddToStack(txt, msg_type);
                         }
                         break;
 
@@ -143,7 +143,7 @@ namespace ValleRex
                         }
                         if (!string.IsNullOrEmpty(txt.Text))
                         {
-                            AddToStack(txt, (FloatingMessageType)type);
+                            AddToStack(txt, msg_type);
                         }
                         break;
 
@@ -168,7 +168,7 @@ namespace ValleRex
                         }
                         if (!string.IsNullOrEmpty(txt.Text))
                         {
-                            AddToStack(txt, (FloatingMessageType)type);
+                            AddToStack(txt, msg_type);
                         }
                         break;
 
@@ -183,7 +183,7 @@ namespace ValleRex
                             txt.Style = StyleHealingDoneCritic;
                         if (!string.IsNullOrEmpty(txt.Text))
                         {
-                            AddToStack(txt, (FloatingMessageType)type);
+                            AddToStack(txt, msg_type);
                         }
                         break;
                     case FloatingMessageType.HealingReceived:
@@ -194,7 +194,7 @@ namespace ValleRex
                         }
                         if (!string.IsNullOrEmpty(txt.Text))
                         {
-                            AddToStack(txt, (FloatingMessageType)type);
+                            AddToStack(txt, msg_type);
                         }
                         break;
                 }
@@ -214,7 +214,7 @@ namespace ValleRex
                 txt.Text = text;
                 if (!string.IsNullOrEmpty(txt.Text))
                 {
-                    AddToStack(txt, (FloatingMessageType)FloatingMessageType.Text);
+                    AddToStack(txt, FloatingMessageType.Text);
                 }
             });
         }

@@ -2060,7 +2060,7 @@ namespace ValleRex
             if (PingRunning) return;
             PingRunning = true;
 
-            var rtt = (long)0;
+            long rtt = 0;
             var replies = 0;
             const int timeout = 1000; //ms
             using var ping = new Ping();
@@ -2075,7 +2075,7 @@ namespace ValleRex
                 }
             }
 
-            CurrentPing = replies == 0 ? 0 : (double)rtt / (double)replies;
+            CurrentPing = replies == 0 ? 0 : (double)rtt / replies;
 
             this.Dispatcher.Invoke(new Action(() =>
             {
