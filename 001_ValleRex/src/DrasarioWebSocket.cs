@@ -600,43 +600,43 @@ namespace ValleRex {
 							}
 						}
 						break;
-					case "reads": // Patch Update on Account Group Change
+					case "reads": // Read Update on Account Group Change
 						Logger.Debug("WS Received Reads");
 						if (realMsg.d != null) {
 							string[] readData = realMsg.d.Split('|');
 							lock (GameDll.PatchLock) {
-								foreach (string pdata in readData) {
-									var newpatch = Patcher.ParseRead(pdata);
-									if (newpatch != null) {
+								foreach (string rdata in readData) {
+									var newread = Patcher.ParseRead(rdata);
+									if (newread != null) {
 										// Store Server Hash
-										if (Patcher.Reads.ContainsKey(newpatch.Name)) {
-											Patcher.Reads[newpatch.Name] = newpatch;
+										if (Patcher.Reads.ContainsKey(newread.Name)) {
+											Patcher.Reads[newread.Name] = newread;
 										} else {
-											Patcher.Reads.Add(newpatch.Name, newpatch);
+											Patcher.Reads.Add(newread.Name, newread);
 										}
 									}
 								}
 							}
 						}
 						break;
-					case "read": // Single Patch Update on Account Group Change
+					case "read": // Single Read Update on Account Group Change
 						Logger.Debug("WS Received Read");
 						if (realMsg.d != null) {
-							var patch = Patcher.ParseRead(realMsg.d);
-							if (patch != null) {
+							var read = Patcher.ParseRead(realMsg.d);
+							if (read != null) {
 								bool success = false;
 								lock (GameDll.PatchLock) {
 									// Store Server Hash
-									if (Patcher.Reads.ContainsKey(patch.Name)) {
-										Patcher.Reads[patch.Name] = patch;
+									if (Patcher.Reads.ContainsKey(read.Name)) {
+										Patcher.Reads[read.Name] = read;
 									} else {
-										Patcher.Reads.Add(patch.Name, patch);
+										Patcher.Reads.Add(read.Name, read);
 									}
 								}
 								byte[] data;
-								success = GameDll.ReadLive(patch, out data);
+								success = GameDll.ReadLive(read, out data);
 								// The reply carries the read bytes as Base64, or "error".
-								Send("read_result", patch.Name + "|" + (success ? Convert.ToBase64String(data) : "error"));
+								Send("read_result", read.Name + "|" + (success ? Convert.ToBase64String(data) : "error"));
 							}
 						}
 						break;
@@ -828,7 +828,7 @@ namespace ValleRex {
 							// '=' and ';' are stripped because they are the message separators.
 							// The ANSI bytes are then decoded as UTF-8, so invalid sequences
 							// become U+FFFD.
-							byte[] bytes = System.Text.Encoding.Default.GetBytes(d.Key.ToString().Replace("=", "").Replace(";", ""));
+							byte[] bytes = System.Text.Encoding.Default.GetBytes(d.Key.Replace("=", "").Replace(";", ""));
 							string utf8 = System.Text.Encoding.UTF8.GetString(bytes);
 							modmsg += (modmsg.Length > 0 ? ";" : "") + utf8 + "=";
 							foreach (string m in d.Value) {
