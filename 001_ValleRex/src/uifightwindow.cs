@@ -148,37 +148,37 @@ namespace ValleRex
 
                 foreach (var entry in Fight.A)
                 {
-                    string[] D = entry.Split(',');
+                    string[] fields = entry.Split(',');
                     int value;
                     //0     1           2       3           4           5           6           7
                     //Name  ClassName   Race    Damage      Damaged     Heal        Healed      Cc
-                    if (int.TryParse(D[3], out value))
+                    if (int.TryParse(fields[3], out value))
                         VDamageDone.Add(value);
-                    if (int.TryParse(D[4], out value))
+                    if (int.TryParse(fields[4], out value))
                         VDamageReceived.Add(value);
-                    if (int.TryParse(D[5], out value))
+                    if (int.TryParse(fields[5], out value))
                         VHealingDone.Add(value);
-                    if (int.TryParse(D[6], out value))
+                    if (int.TryParse(fields[6], out value))
                         VHealingReceived.Add(value);
-                    if (int.TryParse(D[7], out value))
+                    if (int.TryParse(fields[7], out value))
                         VCC.Add(value);
                 }
                 
                 foreach (var entry in Fight.B)
                 {
-                    string[] D = entry.Split(',');
+                    string[] fields = entry.Split(',');
                     int value;
                     //0     1           2       3           4           5           6           7
                     //Name  ClassName   Race    Damage      Damaged     Heal        Healed      Cc
-                    if (int.TryParse(D[3], out value))
+                    if (int.TryParse(fields[3], out value))
                         VDamageDone.Add(value);
-                    if (int.TryParse(D[4], out value))
+                    if (int.TryParse(fields[4], out value))
                         VDamageReceived.Add(value);
-                    if (int.TryParse(D[5], out value))
+                    if (int.TryParse(fields[5], out value))
                         VHealingDone.Add(value);
-                    if (int.TryParse(D[6], out value))
+                    if (int.TryParse(fields[6], out value))
                         VHealingReceived.Add(value);
-                    if (int.TryParse(D[7], out value))
+                    if (int.TryParse(fields[7], out value))
                         VCC.Add(value);
                 }
 
@@ -204,14 +204,14 @@ namespace ValleRex
                     // appending does not affect placement; cells are placed by Grid.SetRow.
                     GridMain.RowDefinitions.Insert(1, row);
 
-                    string[] Char = entry.Split(',');
+                    string[] fields = entry.Split(',');
 
                     Style GridStyle = null;
                     int realm;
                     // A race that does not parse, or that RaceToRealm maps to 0, leaves GridStyle
                     // null, so the cells get no realm background. Odd rows use the ...2 styles and
                     // even rows the plain ones.
-                    if (int.TryParse(Char[2], out realm))
+                    if (int.TryParse(fields[2], out realm))
                     {
                         switch(RaceToRealm(realm))
                         {
@@ -225,24 +225,24 @@ namespace ValleRex
                     // AddMiddleBorder puts GridBorder0 on that row instead, marking the end of the
                     // side.
                     bool has_children = ii < Fight.A.Count - 1;
-                    AddBlock(0, count, Char[0], TextBlockName, GridStyle);
+                    AddBlock(0, count, fields[0], TextBlockName, GridStyle);
                     // int.Parse throws on a non-numeric class id, and an unknown id shows as an
                     // empty name.
-                    AddBlock(1, count, GetClassName(int.Parse(Char[1])), TextBlockClass, GridStyle, has_children);
+                    AddBlock(1, count, GetClassName(int.Parse(fields[1])), TextBlockClass, GridStyle, has_children);
                     
                     int medal;
                     // Each figure takes an even column and its medal the Auto column to its right,
                     // matching the twelve columns in the XAML. The text style passed to AddMedal
                     // only matters when no medal is shown.
-                    AddBlock(2, count, FormatValue(Char[3], VDamageDone, out medal), TextBlockDamageDone, GridStyle, has_children);
+                    AddBlock(2, count, FormatValue(fields[3], VDamageDone, out medal), TextBlockDamageDone, GridStyle, has_children);
                     AddMedal(3, count, TextBlockDamageDone, GridStyle, has_children, 1, medal);
-                    AddBlock(4, count, FormatValue(Char[4], VDamageReceived, out medal), TextBlockDamageReceived, GridStyle, has_children);
+                    AddBlock(4, count, FormatValue(fields[4], VDamageReceived, out medal), TextBlockDamageReceived, GridStyle, has_children);
                     AddMedal(5, count, TextBlockDamageDone, GridStyle, has_children, 1, medal);
-                    AddBlock(6, count, FormatValue(Char[5], VHealingDone, out medal), TextBlockHealingDone, GridStyle, has_children);
+                    AddBlock(6, count, FormatValue(fields[5], VHealingDone, out medal), TextBlockHealingDone, GridStyle, has_children);
                     AddMedal(7, count, TextBlockDamageDone, GridStyle, has_children, 1, medal);
-                    AddBlock(8, count, FormatValue(Char[6], VHealingReceived, out medal), TextBlockHealingReceived, GridStyle, has_children);
+                    AddBlock(8, count, FormatValue(fields[6], VHealingReceived, out medal), TextBlockHealingReceived, GridStyle, has_children);
                     AddMedal(9, count, TextBlockDamageDone, GridStyle, has_children, 1, medal);
-                    AddBlock(10, count, FormatValue(Char[7], VCC, out medal), TextBlockCC, GridStyle, has_children);
+                    AddBlock(10, count, FormatValue(fields[7], VCC, out medal), TextBlockCC, GridStyle, has_children);
                     AddMedal(11, count, TextBlockDamageDone, GridStyle, has_children, 1, medal, true);
 
                     count += 1;
@@ -260,11 +260,11 @@ namespace ValleRex
                     row.Height = new GridLength(1, GridUnitType.Star);
                     GridMain.RowDefinitions.Insert(1, row);
 
-                    string[] Char = entry.Split(',');
+                    string[] fields = entry.Split(',');
 
                     Style GridStyle = null;
                     int realm;
-                    if (int.TryParse(Char[2], out realm))
+                    if (int.TryParse(fields[2], out realm))
                     {
                         switch (RaceToRealm(realm))
                         {
@@ -275,19 +275,19 @@ namespace ValleRex
                     }
                     
                     bool has_children = ii < Fight.B.Count - 1;
-                    AddBlock(0, count, Char[0], TextBlockName, GridStyle);
-                    AddBlock(1, count, GetClassName(int.Parse(Char[1])), TextBlockClass, GridStyle, has_children);
+                    AddBlock(0, count, fields[0], TextBlockName, GridStyle);
+                    AddBlock(1, count, GetClassName(int.Parse(fields[1])), TextBlockClass, GridStyle, has_children);
                     
                     int medal;
-                    AddBlock(2, count, FormatValue(Char[3], VDamageDone, out medal), TextBlockDamageDone, GridStyle, has_children);
+                    AddBlock(2, count, FormatValue(fields[3], VDamageDone, out medal), TextBlockDamageDone, GridStyle, has_children);
                     AddMedal(3, count, TextBlockDamageDone, GridStyle, has_children, 1, medal);
-                    AddBlock(4, count, FormatValue(Char[4], VDamageReceived, out medal), TextBlockDamageReceived, GridStyle, has_children);
+                    AddBlock(4, count, FormatValue(fields[4], VDamageReceived, out medal), TextBlockDamageReceived, GridStyle, has_children);
                     AddMedal(5, count, TextBlockDamageDone, GridStyle, has_children, 1, medal);
-                    AddBlock(6, count, FormatValue(Char[5], VHealingDone, out medal), TextBlockHealingDone, GridStyle, has_children);
+                    AddBlock(6, count, FormatValue(fields[5], VHealingDone, out medal), TextBlockHealingDone, GridStyle, has_children);
                     AddMedal(7, count, TextBlockDamageDone, GridStyle, has_children, 1, medal);
-                    AddBlock(8, count, FormatValue(Char[6], VHealingReceived, out medal), TextBlockHealingReceived, GridStyle, has_children);
+                    AddBlock(8, count, FormatValue(fields[6], VHealingReceived, out medal), TextBlockHealingReceived, GridStyle, has_children);
                     AddMedal(9, count, TextBlockDamageDone, GridStyle, has_children, 1, medal);
-                    AddBlock(10, count, FormatValue(Char[7], VCC, out medal), TextBlockCC, GridStyle, has_children);
+                    AddBlock(10, count, FormatValue(fields[7], VCC, out medal), TextBlockCC, GridStyle, has_children);
                     AddMedal(11, count, TextBlockDamageDone, GridStyle, has_children, 1, medal, true);
 
                     count += 1;
@@ -513,9 +513,9 @@ namespace ValleRex
                     }
                 }
                 
-                if(Rows.TryGetValue(row, out var row_))
+                if(Rows.TryGetValue(row, out var row_hover))
                 {
-                    foreach (var grid in row_)
+                    foreach (var grid in row_hover)
                     {
                         // An alpha of 0x20 is 32 of 255, a faint white. It replaces the row brush,
                         // and RowsBrush keeps the original for restoring.
@@ -543,9 +543,9 @@ namespace ValleRex
                 {
                     if (RowsBrush.TryGetValue(LastRowHover, out var bg))
                     {
-                        foreach (var e_ in row_norm)
+                        foreach (var grid in row_norm)
                         {
-                            e_.Background = bg;
+                            grid.Background = bg;
                         }
                     }
                 }
