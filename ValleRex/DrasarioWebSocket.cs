@@ -662,28 +662,28 @@ namespace ValleRex {
 						if (realMsg.d != null) {
 							// The format is "window|action|extra". The action field is read
 							// without a length check, so at least two fields are required.
-							string[] dspl = realMsg.d.Split('|');
+							string[] parts = realMsg.d.Split('|');
 							Type uiwnd = null;
-							switch (dspl[0]) {
+							switch (parts[0]) {
 								case "floatingmessages":
 									uiwnd = typeof(UIFloatingMessages);
 									break;
 								case "cooldownbar":
-									if (dspl.Length >= 3) {
-										UICooldownBar.ParseIcons(dspl[2]);
+									if (parts.Length >= 3) {
+										UICooldownBar.ParseIcons(parts[2]);
 									}
 									uiwnd = typeof(UICooldownBar);
 									break;
 								case "fightwindow":
-									if (dspl.Length >= 3) {
+									if (parts.Length >= 3) {
 										string json = "";
 										// The download runs synchronously on the socket's receive
 										// thread.
 										using (DrasarioWebClient wc = new DrasarioWebClient()) {
-											json  = wc.DownloadString("https://realm-portal.example/fghts/fight_launcher.php?id=" + dspl[2]);
+											json  = wc.DownloadString("https://realm-portal.example/fghts/fight_launcher.php?id=" + parts[2]);
 										}
 										UIFightWindow.Fight = JsonSerializer.Deserialize<UIFightWindow.FightStatsGlobal>(json);
-										UIFightWindow.Fight.ID = dspl[2];
+										UIFightWindow.Fight.ID = parts[2];
 									}
 									uiwnd = typeof(UIFightWindow);
 									break;
@@ -697,7 +697,7 @@ namespace ValleRex {
 								// thread runs them. Actions: 0/1 set Active, 2/3 set Draggable, 4
 								// calls Reset; anything else is ignored.
 								MainWindow.Instance.Dispatcher.Invoke((System.Windows.Threading.DispatcherOperationCallback)delegate {
-									switch (dspl[1]) {
+									switch (parts[1]) {
 										case "0":
 											typeof(UIWindowBase).GetMethod("Active").MakeGenericMethod(uiwnd).Invoke(null, new object[] { false });
 											break;
